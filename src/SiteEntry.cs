@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Linq;
-using BelvoVik.Tac.Remote.Devices;
 using Newtonsoft.Json;
 
 

@@ -519,7 +519,7 @@ namespace BelvoVik.Tac.TacMobile
             try
             {
                 Tracer.WriteLine(
-                    "SiteRequestProcessor.GetSiteData().ServerCertificateValidationCallback(). (S): \"" + cert2?.SubjectName?.Decode(X500DistinguishedNameFlags.DoNotUseNewLines) + "\".",
+                    "SiteRequestProcessor.GetSiteData().ServerCertificateValidationCallback(). (S): \"" + cert2?.SubjectName?.Decode(X500DistinguishedNameFlags.UseCommas) + "\".",
                     TraceLevel.Verbose);
             }
             catch (Exception exc)
@@ -530,7 +530,7 @@ namespace BelvoVik.Tac.TacMobile
             try
             {
                 Tracer.WriteLine(
-                    "SiteRequestProcessor.GetSiteData().ServerCertificateValidationCallback(). (I): \"" + cert2?.IssuerName?.Decode(X500DistinguishedNameFlags.DoNotUseNewLines) + "\".",
+                    "SiteRequestProcessor.GetSiteData().ServerCertificateValidationCallback(). (I): \"" + cert2?.IssuerName?.Decode(X500DistinguishedNameFlags.UseCommas) + "\".",
                     TraceLevel.Verbose);
             }
             catch (Exception exc)

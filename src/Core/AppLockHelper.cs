@@ -7,7 +7,6 @@ using Java.Security;
 using Javax.Crypto;
 using Java.Security.Spec;
 using System;
-using System.Security.Cryptography;
 using Android.Hardware.Fingerprints;
 using Android.Views;
 using Android.Widget;

@@ -32,6 +32,17 @@ namespace BelvoVik.Tac.TacMobile.Core
             }
         }
 
+        /// <summary>
+        /// Returns the code for the current interval, and the seconds left before it rotates
+        /// </summary>
+        /// <param name="secondsLeft">Seconds until the next code, 1 to ValidityPeriodSeconds</param>
+        public static string GetCode(out int secondsLeft)
+        {
+            DateTime now = DateTime.UtcNow;
+            secondsLeft = ValidityPeriodSeconds - (int)((long)(now - UnixEpoch).TotalSeconds % ValidityPeriodSeconds);
+            return GetCode(_seedBytes, GetInterval(now));
+        }
+
         private static long GetInterval(DateTime dateTime)
         {
             return (long)(dateTime.ToUniversalTime() - UnixEpoch).TotalSeconds / ValidityPeriodSeconds;
