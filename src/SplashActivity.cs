@@ -605,6 +605,12 @@ namespace BelvoVik.Tac.TacMobile
                                 return;
                             }
 
+                            // The link is opened again once the site is approved, so its command id is not kept.
+                            lock (ProcessCommandIds)
+                            {
+                                ProcessCommandIds.Remove(cmdId);
+                            }
+
                             var fullHostName = siteUri.Host;
 
                             try

@@ -24,27 +24,10 @@ namespace StandIn
             this.Main.WaitIdle(busy);
         }
 
-        /// <summary>Taps the app icon: brings the app back, or starts its launcher activity.</summary>
+        /// <summary>Taps the app icon: starts the launcher activity (its single instance comes to the front).</summary>
         public void Launch()
         {
-            this.Run(() =>
-            {
-                Record app = this.stack.LastOrDefault(r => r.Activity != null);
-                if (app == null)
-                {
-                    Intent intent = new Intent(Intent.ActionMain).SetClass(this.BaseContext, this.App.LauncherActivity).SetFlags(ActivityFlags.NewTask);
-                    this.StartActivity(intent, null, -1);
-                    return;
-                }
-
-                this.stack.RemoveAll(r => r.Activity == null && r.Requester == null && this.stack.IndexOf(r) > this.stack.IndexOf(app));
-                if (this.background || app == this.Top)
-                {
-                    this.background = false;
-                    this.Start(this.Top);
-                    this.Resume(this.Top);
-                }
-            });
+            this.Run(() => this.StartActivity(new Intent(Intent.ActionMain).SetClass(this.BaseContext, this.App.LauncherActivity).SetFlags(ActivityFlags.NewTask), null, -1));
         }
 
         /// <summary>Follows a link from another app (a VIEW intent in a new task).</summary>
@@ -177,7 +160,7 @@ namespace StandIn
             this.Run(() =>
             {
                 Record top = this.Top;
-                if (top == null || top.Activity != null || top.Requester == null)
+                if (top == null || top.Activity != null || top.RequestCode < 0)
                 {
                     throw new DeviceException("No screen waits for a result.");
                 }

@@ -36,8 +36,12 @@ namespace StandIn
             }
             else if (top.Activity == null)
             {
-                text.AppendLine("[" + top.Screen + "]" + (top.Requester != null ? " waits for a result (result ok|cancel)" : string.Empty));
+                text.AppendLine("[" + top.Screen + "]" + (top.RequestCode >= 0 ? " waits for a result (result ok|cancel)" : string.Empty));
                 text.AppendLine("  " + DescribeScreen(top.Screen, top.Intent));
+                lock (this.events)
+                {
+                    this.events.Remove(DescribeScreen(top.Screen, top.Intent));
+                }
             }
             else
             {
