@@ -96,7 +96,7 @@ namespace Android.Content
             this.Which = which;
         }
 
-        public int Which { get; }
+        internal int Which { get; }
     }
 
     public class BroadcastReceiver : Java.Lang.Object
@@ -112,7 +112,7 @@ namespace Android.Content
 
         internal Type Type { get; }
 
-        public string ClassName => this.Type.FullName;
+        internal string ClassName => this.Type.FullName;
 
         public override string ToString()
         {

@@ -88,7 +88,7 @@ namespace Android.Graphics
             return new Color((alpha << 24) | (red << 16) | (green << 8) | blue);
         }
 
-        public int ToArgb()
+        internal int ToArgb()
         {
             return this.argb;
         }

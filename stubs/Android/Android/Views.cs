@@ -142,7 +142,7 @@ namespace Android.Views
                 this.Handled = handled;
             }
 
-            public bool Handled { get; set; }
+            internal bool Handled { get; }
         }
     }
 
