@@ -435,6 +435,8 @@ namespace BelvoVik.Tac.TacMobile
                     {
                         // App link is not found. Assume error or hacking is made.
                         isErrorOcccured = true;
+
+                        return;
                     }
                 }
 

@@ -159,7 +159,7 @@ namespace BelvoVik.Tac.TacMobile
         /// </summary>
         internal static string GetStringFromDistinguishedName(X500DistinguishedName distinguishedName)
         {
-            string info = distinguishedName?.Decode(X500DistinguishedNameFlags.Reversed | X500DistinguishedNameFlags.UseNewLines);
+            string info = distinguishedName?.Decode(X500DistinguishedNameFlags.UseNewLines);
             if (string.IsNullOrEmpty(info))
             {
                 return string.Empty;

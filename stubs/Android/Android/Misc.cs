@@ -268,7 +268,7 @@ namespace Android.Util
 
 namespace Android.Net
 {
-    /// <summary>A parsed URI; ToString gives back the text it was parsed from.</summary>
+    /// <summary>A parsed URI: the scheme is what stands before the first ':'; ToString gives back the text.</summary>
     public sealed class Uri : Java.Lang.Object
     {
         private readonly string text;
@@ -277,10 +277,12 @@ namespace Android.Net
         private Uri(string text)
         {
             this.text = text;
-            System.Uri.TryCreate(text, UriKind.Absolute, out this.parsed);
+            int colon = text.IndexOf(':');
+            this.Scheme = colon > 0 ? text.Substring(0, colon) : null;
+            System.Uri.TryCreate("uri" + text.Substring(Math.Max(colon, 0)), UriKind.Absolute, out this.parsed);
         }
 
-        public string Scheme => this.parsed?.Scheme ?? this.text.Split(':')[0];
+        public string Scheme { get; }
 
         public string Host => this.parsed?.Host;
 
