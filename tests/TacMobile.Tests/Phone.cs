@@ -49,6 +49,27 @@ namespace BelvoVik.Tac.TacMobile.Tests
             return server;
         }
 
+        /// <summary>A started phone that trusts the site and has sent it its data (a submit), as an approval leaves it, past SplashActivity's 2 s guard.</summary>
+        public static Phone Registered(StandIn.TacServer.TacServer server)
+        {
+            var phone = new Phone();
+            phone.Start();
+            phone.Store(server, 5);
+            phone.Open(server.Link("submit")[0]);
+            Printed(server, "registered");
+            phone.Until("Browser opened " + server.SiteUrl);
+            phone.Device.Wait(2);
+            return phone;
+        }
+
+        /// <summary>Stores the site in this phone's copy of the app, as approving (5) or blocking (2) it does.</summary>
+        public void Store(StandIn.TacServer.TacServer server, int state)
+        {
+            Type manager = this.App.GetType("BelvoVik.Tac.TacMobile.SiteDataManager", true);
+            object approveState = Enum.ToObject(this.App.GetType("BelvoVik.Tac.TacMobile.SiteApproveState", true), state);
+            manager.GetMethod("AddNewSite").Invoke(null, new object[] { server.SiteUrl, server.Address, approveState, 0, server.SiteGuid, server.SiteCertificateBase64, false });
+        }
+
         /// <summary>Taps the icon and allows the storage permissions: the tabs show.</summary>
         public string Start()
         {

@@ -50,7 +50,7 @@ namespace BelvoVik.Tac.TacMobile.Tests
         {
             using var server = Phone.Site("127.0.0.17");
             var phone = new Phone();
-            Store(phone, server, 5);
+            phone.Store(server, 5);
             phone.Device.Install("com.example.app", "1.0", "exampleapp");
             phone.Start();
 
@@ -99,7 +99,7 @@ namespace BelvoVik.Tac.TacMobile.Tests
         {
             using var server = Phone.Site("127.0.0.17");
             var phone = new Phone();
-            Store(phone, server, 5);
+            phone.Store(server, 5);
             Grant(phone);
 
             phone.Open(With(server.Link("submit")[0], "sig", Query(server.Link("openUrl")[0], "sig")));
@@ -117,9 +117,9 @@ namespace BelvoVik.Tac.TacMobile.Tests
             using var second = Phone.Site("127.0.0.19");
             using var blocked = Phone.Site("127.0.0.20");
             var phone = new Phone();
-            Store(phone, first, 5);
-            Store(phone, second, 5);
-            Store(phone, blocked, 2);
+            phone.Store(first, 5);
+            phone.Store(second, 5);
+            phone.Store(blocked, 2);
             phone.Start();
             phone.Open(first.Link("submit")[0]);
             Phone.Printed(first, "registered");
@@ -211,7 +211,7 @@ namespace BelvoVik.Tac.TacMobile.Tests
             var phone = new Phone();
             if (stored != 0)
             {
-                Store(phone, server, stored);
+                phone.Store(server, stored);
             }
 
             Grant(phone);
@@ -290,14 +290,6 @@ namespace BelvoVik.Tac.TacMobile.Tests
         private static void Grant(Phone phone)
         {
             phone.Device.State.GrantedPermissions.AddRange(new[] { "android.permission.READ_EXTERNAL_STORAGE", "android.permission.WRITE_EXTERNAL_STORAGE" });
-        }
-
-        /// <summary>Stores the site in the phone's own copy of the app, as approving (5) or blocking (2) it does.</summary>
-        private static void Store(Phone phone, StandIn.TacServer.TacServer server, int state)
-        {
-            Type manager = phone.App.GetType("BelvoVik.Tac.TacMobile.SiteDataManager", true);
-            object approveState = Enum.ToObject(phone.App.GetType("BelvoVik.Tac.TacMobile.SiteApproveState", true), state);
-            manager.GetMethod("AddNewSite").Invoke(null, new object[] { server.SiteUrl, server.Address, approveState, 0, server.SiteGuid, server.SiteCertificateBase64, false });
         }
     }
 }
