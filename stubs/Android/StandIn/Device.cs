@@ -49,9 +49,6 @@ namespace StandIn
 
         public DeviceState State { get; private set; }
 
-        /// <summary>Exceptions that escaped the app on the main thread ("TAC Mobile has stopped").</summary>
-        public List<Exception> Crashes { get; } = new List<Exception>();
-
         public string HomeFolder => Path.Combine(this.DataFolder, "home");
 
         public string ExternalStorage => Path.Combine(this.DataFolder, "sdcard");
@@ -125,9 +122,9 @@ namespace StandIn
             }
         }
 
+        /// <summary>An exception that escaped the app on the main thread ends it, as on a phone.</summary>
         private void Crash(Exception exception)
         {
-            this.Crashes.Add(exception);
             this.Event("TAC Mobile has stopped: " + exception);
             foreach (Record record in this.stack.ToList())
             {
