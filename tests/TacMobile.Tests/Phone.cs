@@ -25,14 +25,11 @@ namespace BelvoVik.Tac.TacMobile.Tests
         public Phone()
         {
             int number = Interlocked.Increment(ref count);
-            this.Folder = Path.Combine(Path.GetTempPath(), "tacmobile-tests", Environment.ProcessId + "-" + number);
-            Directory.CreateDirectory(this.Folder);
+            string folder = Path.Combine(Path.GetTempPath(), "tacmobile-tests", Environment.ProcessId + "-" + number);
             this.App = new AssemblyLoadContext("TacMobile" + number).LoadFromAssemblyPath(typeof(SplashActivity).Assembly.Location);
-            this.Device = new Device(this.App, this.Folder);
+            this.Device = new Device(this.App, folder);
             this.Device.Boot();
         }
-
-        public string Folder { get; }
 
         /// <summary>This phone's copy of the app assembly.</summary>
         public Assembly App { get; }
@@ -97,16 +94,6 @@ namespace BelvoVik.Tac.TacMobile.Tests
         {
             this.Device.Tap(target);
             return this.Screen();
-        }
-
-        /// <summary>Opens a site's link, approves the new site once its buttons unlock; the link then runs.</summary>
-        public string Approve(StandIn.TacServer.TacServer server, string command = "submit")
-        {
-            this.Open(server.Link(command)[0]);
-            this.Until("approve: Approve (disabled)");
-            this.Device.Wait(6);
-            this.Tap("Approve");
-            return this.Until("Browser opened " + server.SiteUrl);
         }
 
         public string Screen()
