@@ -109,7 +109,6 @@ namespace Java.Lang
 
         public int WaitFor()
         {
-            this.process.StandardInput.Close();
             this.process.WaitForExit();
             return this.process.ExitCode;
         }
@@ -189,6 +188,11 @@ namespace Java.IO
         public void Flush()
         {
             this.Text.Flush();
+        }
+
+        public void Close()
+        {
+            this.Text.Close();
         }
     }
 }

@@ -134,6 +134,8 @@ namespace Android.App
 
         internal bool Finishing { get; set; }
 
+        public bool IsFinishing => this.Finishing;
+
         internal View ContentView { get; private set; }
 
         internal bool ShowsWhenLocked => (this.Window.Flags & WindowManagerFlags.ShowWhenLocked) != 0;

@@ -186,14 +186,25 @@ namespace Android.Content
             return this;
         }
 
+        /// <summary>Clears the type, as Android does.</summary>
         public Intent SetData(Android.Net.Uri data)
         {
             this.Data = data;
+            this.Type = null;
             return this;
         }
 
+        /// <summary>Clears the data, as Android does.</summary>
         public Intent SetType(string type)
         {
+            this.Type = type;
+            this.Data = null;
+            return this;
+        }
+
+        public Intent SetDataAndType(Android.Net.Uri data, string type)
+        {
+            this.Data = data;
             this.Type = type;
             return this;
         }

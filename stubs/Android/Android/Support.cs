@@ -26,6 +26,8 @@ namespace Android.Support.V4.App
 
         public FragmentManager FragmentManager => this.Activity?.SupportFragmentManager;
 
+        public Bundle Arguments { get; set; }
+
         public Fragment TargetFragment { get; private set; }
 
         public int TargetRequestCode { get; private set; }
@@ -83,6 +85,9 @@ namespace Android.Support.V4.App
 
     public class DialogFragment : Fragment
     {
+        /// <summary>Set on the dialog when it is shown, over what its builder said, as Android does.</summary>
+        public bool Cancelable { get; set; } = true;
+
         public virtual Dialog OnCreateDialog(Bundle savedInstanceState)
         {
             return null;
@@ -165,6 +170,7 @@ namespace Android.Support.V4.App
             if (fragment is DialogFragment dialogFragment)
             {
                 Dialog dialog = dialogFragment.OnCreateDialog(null);
+                dialog.Cancelable = dialogFragment.Cancelable;
                 dialog.Dismissed = () => this.Remove(fragment);
                 dialog.Show();
             }

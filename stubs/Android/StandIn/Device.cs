@@ -284,6 +284,7 @@ namespace StandIn
                 }
 
                 record.Activity.PerformNewIntent(intent);
+                this.Start(record);
                 this.Resume(record);
                 return;
             }
