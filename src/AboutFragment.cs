@@ -90,8 +90,8 @@ namespace BelvoVik.Tac.TacMobile
 
                 // Create the intent.
                 var intent = new Intent(Intent.ActionSend);
-                intent.SetType("text/plain");
-                intent.SetData(fileUrl);
+                // Data and type are set together: each one alone clears the other.
+                intent.SetDataAndType(fileUrl, "text/plain");
                 intent.PutExtra(Intent.ExtraStream, fileUrl);
                 // SetFlags replaces all existing flags. Without the read grant, the receiving app
                 // cannot open the content URI.

@@ -38,7 +38,7 @@ namespace BelvoVik.Tac.TacMobile
 
         /// <summary>
         /// The caller gets the running process and is responsible for reading or closing its
-        /// streams.
+        /// output streams. The shell's input is closed once the command line is written.
         /// </summary>
         public Process Run(string arguments)
         {
@@ -50,6 +50,8 @@ namespace BelvoVik.Tac.TacMobile
             // is the command's own. The newline is what makes the shell read and run the line.
             writer.Write($"exec {arguments}\n");
             writer.Flush();
+            // A command that reads its input then sees the end of it instead of waiting.
+            writer.Close();
 
             return su;
         }
@@ -60,9 +62,12 @@ namespace BelvoVik.Tac.TacMobile
             {
                 var process = Run(arguments);
 
-                var exitCode = process.WaitFor();
+                // Both outputs are read while the command runs, so a command that fills a pipe
+                // is not left blocked while this waits for its exit.
+                var stdErrReader = System.Threading.Tasks.Task.Run(() => ReadOutput(process.ErrorStream));
                 var stdOut = ReadOutput(process.InputStream);
-                var stdErr = ReadOutput(process.ErrorStream);
+                var exitCode = process.WaitFor();
+                var stdErr = stdErrReader.Result;
 
                 return new ShellCommandResult(stdOut, stdErr, exitCode);
             }

@@ -58,11 +58,12 @@ namespace BelvoVik.Tac.TacMobile
                 this._securityCodeTextView.Click += this.SecurityCodeTextView_Click;
             }
 
-            // Create and kick off timer to update security code.
+            // Create and kick off timer to update security code. The timer of an earlier view is
+            // disposed first.
+            this._timer?.Dispose();
             this._timer = new Timer(this.TimerUpdate, null, 0, 1000);
             // The timer's first tick runs on a pool thread and marshals back to the UI thread.
-            // This direct call fills the field at once on the UI thread. The timer is not disposed
-            // anywhere in this class.
+            // This direct call fills the field at once on the UI thread.
             this.BindSecurityCode();
 
             return view;

@@ -181,15 +181,6 @@ namespace BelvoVik.Tac.TacMobile
 				return;
 			}
 
-			// The token is recorded as used before the reset is tried, so it cannot be reused even
-			// when the reset fails.
-			using (SettingsHelper settings = new SettingsHelper(this))
-			{
-				string value = settings.GetSettingValue(settingName);
-				value += token + ";";
-				settings.SetSettingValue(settingName, value);
-			}
-
 			var devicePolicyManager = (Android.App.Admin.DevicePolicyManager)BaseContext.GetSystemService(Context.DevicePolicyService);
 
 			if (devicePolicyManager.IsAdminActive(AdminReceiverName))
@@ -252,6 +243,18 @@ namespace BelvoVik.Tac.TacMobile
 						devicePolicyManager.SetMaximumTimeToLock(AdminReceiverName, 3000);
 						devicePolicyManager.LockNow();
 						Finish();
+					}
+				}
+
+				// The token is recorded as used once a reset has succeeded (the screen is then
+				// finishing), so after a failed reset the same token still takes the new password.
+				if (IsFinishing)
+				{
+					using (SettingsHelper settings = new SettingsHelper(this))
+					{
+						string value = settings.GetSettingValue(settingName);
+						value += token + ";";
+						settings.SetSettingValue(settingName, value);
 					}
 				}
 			}

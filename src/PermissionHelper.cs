@@ -99,11 +99,12 @@ namespace BelvoVik.Tac.TacMobile
                 builder.SetCancelable(false);
                 builder.SetPositiveButton("OK", (sender, args) =>
                 {
+                    _permissionAlert = null;
                     activity?.Finish();
                 });
 
-                // Kept in a static field, so a later denial replaces the reference to the previous
-                // dialog.
+                // Kept in a static field until OK, so a later denial replaces the reference to the
+                // previous dialog.
                 _permissionAlert = builder.Create();
                 _permissionAlert.Show();
                 // False tells the caller that the activity is being finished and should not

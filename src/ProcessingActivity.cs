@@ -201,7 +201,9 @@ namespace BelvoVik.Tac.TacMobile
                 {
                     Tracer.WriteLine("ProcessingActivity.HandleStoreEncChange(). Status: " + dpm.StorageEncryptionStatus.ToString() + ". Falg: " + dpm.GetStorageEncryption(adminName).ToString() + ".", TraceLevel.Verbose);
 
-                    if (dpm.StorageEncryptionStatus != EncryptionStatus.Active)
+                    // Only inactive encryption can be started; unsupported or already activating
+                    // storage has no step to take.
+                    if (dpm.StorageEncryptionStatus == EncryptionStatus.Inactive)
                     {
                         Tracer.WriteLine("ProcessingActivity.HandleStoreEncChange(). Encr NOT enabled.", TraceLevel.Verbose);
 

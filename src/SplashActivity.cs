@@ -237,6 +237,11 @@ namespace BelvoVik.Tac.TacMobile
 
             if (intent != null)
             {
+                // The new request replaces the one this instance was started with, and is not
+                // from a notification unless its extras say so.
+                Intent = intent;
+                _intentFromNotification = false;
+
                 var messageText = intent.GetStringExtra("message");
 
                 Tracer.WriteLine("SplashActivity.OnNewIntent(). message: \"" + messageText + "\".", TraceLevel.Verbose);
@@ -705,6 +710,7 @@ namespace BelvoVik.Tac.TacMobile
             catch (Exception ex)
             {
                 Tracer.DumpException("SplashActivity.ProcessTacCommand(). Error. Url: \"" + dataUri + "\".", ex);
+                isErrorOcccured = true;
             }
             finally
             {

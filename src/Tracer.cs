@@ -37,6 +37,8 @@ namespace BelvoVik.Tac.TacMobile
 
 			try
 			{
+				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_logFilePath));
+
 				string storageState = Android.OS.Environment.ExternalStorageState;
 				Java.IO.File storageDirectory = Android.OS.Environment.ExternalStorageDirectory;
 

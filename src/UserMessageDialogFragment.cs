@@ -13,9 +13,19 @@ namespace BelvoVik.Tac.TacMobile
     {
         private readonly string _message;
 
+        /// <summary>
+        /// The one the system calls when it recreates the fragment; the message comes back from
+        /// the arguments.
+        /// </summary>
+        public UserMessageDialogFragment()
+        {
+        }
+
         public UserMessageDialogFragment(string message)
         {
             this._message = message;
+            this.Arguments = new Bundle();
+            this.Arguments.PutString("message", message);
         }
 
         /// <summary>
@@ -24,9 +34,11 @@ namespace BelvoVik.Tac.TacMobile
         /// </summary>
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
+            // The builder's flag alone is overridden by the fragment's own.
+            this.Cancelable = false;
             return new AlertDialog.Builder(Activity)
                             .SetTitle("TAC Mobile")
-                            .SetMessage(_message)
+                            .SetMessage(_message ?? this.Arguments?.GetString("message"))
                             .SetCancelable(false)
                             .SetPositiveButton("OK", delegate (object sender, DialogClickEventArgs args)
                             {

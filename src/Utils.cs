@@ -144,12 +144,10 @@ namespace BelvoVik.Tac.TacMobile
 
         public static int ConvertDipToPx(int dip)
         {
-            const float height = 6;
-
             DeviceInformation di = DeviceInformation.LoadDeviceInformation();
             float scale = di.DisplayDensity;
 
-            return (int)(height * scale + 0.5f);
+            return (int)(dip * scale + 0.5f);
         }
 
         /// <summary>

@@ -149,6 +149,25 @@ namespace BelvoVik.Tac.TacMobile.Tests
             Assert.DoesNotContain("PasswordResetActivity", phone.Screen());
         }
 
+        [Fact]
+        public void ResetThatAnotherAdminsPolicyRefusesTakesANewPasswordWithTheSameToken()
+        {
+            using var server = Phone.Site("127.0.0.43");
+            var phone = Phone.Registered(server);
+            phone.Device.State.Admins[Admin] = new AdminPolicy();
+            phone.Device.State.Admins["com.example.Mdm"] = new AdminPolicy { PasswordQuality = (int)PasswordQuality.Numeric, PasswordMinimumLength = 6 };
+            phone.Device.Lock("730415");
+
+            phone.Device.WrongPin();
+            phone.Device.Type("ptr_tokentext", server.ResetToken());
+            Assert.Contains("Password could not be reset to an empty value.", phone.Tap("ptr_okbtn"));
+            phone.Tap("OK");
+            phone.Device.Type("ptr_pwdtext", "246810");
+            phone.Device.Type("ptr_confirmpwdtext", "246810");
+            Assert.Contains("* device locked", phone.Tap("ptr_okbtn"));
+            Assert.Equal("246810", phone.Device.State.LockPassword);
+        }
+
         private static string Query(string link, string name)
         {
             return System.Web.HttpUtility.ParseQueryString(link.Substring(link.IndexOf('?')))[name];

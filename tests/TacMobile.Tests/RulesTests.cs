@@ -134,6 +134,20 @@ namespace BelvoVik.Tac.TacMobile.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task ShellReadsAnOutputLargerThanAPipeHolds()
+        {
+            var phone = new Phone();
+            string bin = Path.Combine(phone.Device.DataFolder, "system", "bin");
+            Directory.CreateDirectory(bin);
+            File.CreateSymbolicLink(Path.Combine(bin, "sh"), "/bin/sh");
+
+            var result = await System.Threading.Tasks.Task.Run(() => new AndroidShell().RunForResult("seq 100000")).WaitAsync(TimeSpan.FromSeconds(20));
+
+            Assert.True(result.IsSuccess, result.StdErr);
+            Assert.EndsWith("\n100000" + Environment.NewLine, result.StdOut);
+        }
+
+        [Fact]
         public void DeleteSiteRemovesOnlyThatSite()
         {
             SiteDataManager.AddNewSite("http://127.0.0.41/", "127.0.0.41", SiteApproveState.ApprovedAlways, 0, "guid-41", GoodCert, false);

@@ -108,6 +108,11 @@ namespace BelvoVik.Tac.TacMobile.Tests
 
             phone.Open(With(server.Link("submit")[0], "token", "0123456789abcdef"));
             phone.Until("Error during site request processing. Message: Site \"127.0.0.17\": unknown token");
+
+            // The splash screen still shows the error when the next link comes.
+            phone.Device.Home();
+            phone.Open(server.Link("openUrl")[0]);
+            phone.Until("Browser opened http://127.0.0.17/");
         }
 
         [Fact]
