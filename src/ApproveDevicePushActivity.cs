@@ -84,6 +84,7 @@ namespace BelvoVik.Tac.TacMobile
             _counter = 3;
             var timerTextView = (TextView)FindViewById(Resource.Id.timerText);
             timerTextView.Text = $"Controls will unlock in {_counter} seconds...";
+            timerTextView.Visibility = ViewStates.Visible;
 
             var approveButton = (Button)FindViewById(Resource.Id.approveButton);
             approveButton.Enabled = false;
@@ -132,11 +133,12 @@ namespace BelvoVik.Tac.TacMobile
                     return;
                 }
 
-                // Timer not yet done. Update label text and keep counting.
+                // Timer not yet done. Update label text with this tick's value and keep counting.
+                int counter = _counter;
                 RunOnUiThread(() =>
                 {
                     var timer = (TextView)FindViewById(Resource.Id.timerText);
-                    timer.Text = $"Controls will unlock in {_counter} seconds...";
+                    timer.Text = $"Controls will unlock in {counter} seconds...";
                 });
 
                 --_counter;

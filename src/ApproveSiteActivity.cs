@@ -37,8 +37,9 @@ namespace BelvoVik.Tac.TacMobile
 
         #region Properties
         /// <summary>
-        /// Set by the caller before each launch and cleared in OnDestroy. NewSite must be non-null
-        /// by the time either button is clicked.
+        /// Set by the caller before each launch and cleared in OnDestroy once the screen finishes,
+        /// so a screen the system recreates keeps them. NewSite must be non-null by the time
+        /// either button is clicked.
         /// </summary>
         public static string SiteAddress  { get; set; }
         public static AppUrl OriginalOpenUrl { get; set; }
@@ -58,6 +59,7 @@ namespace BelvoVik.Tac.TacMobile
 
             // by Android specs the buttons must be active 5 sec. after notification
             FindViewById<TextView>(Resource.Id.count_down).Text = string.Format("Controls will unlock in {0} seconds...", SecsToWait);
+            FindViewById<TextView>(Resource.Id.count_down).Visibility = Android.Views.ViewStates.Visible;
             FindViewById<Button>(Resource.Id.approve).Enabled = false;
             FindViewById<Button>(Resource.Id.block).Enabled = false;
 
@@ -93,10 +95,11 @@ namespace BelvoVik.Tac.TacMobile
                 }
                 else
                 {
-                    // update label
+                    // update label with this tick's value, before the decrement below
+                    int counter = this._counter;
                     this.RunOnUiThread(delegate ()
                     {
-                        FindViewById<TextView>(Resource.Id.count_down).Text = string.Format("Controls will unlock in {0} seconds...", this._counter);
+                        FindViewById<TextView>(Resource.Id.count_down).Text = string.Format("Controls will unlock in {0} seconds...", counter);
                     });
 
                     // next second
@@ -193,12 +196,16 @@ namespace BelvoVik.Tac.TacMobile
         protected override void OnDestroy()
         {
             base.OnDestroy();
-            // Static state is cleared so a later launch never shows the previous site's data.
-            NewSite = null;
-            SiteIdentity = null;
-            SiteOwner = null;
-            OriginalOpenUrl = null;
-            SiteAddress = null;
+            // Static state is cleared so a later launch never shows the previous site's data. A
+            // screen destroyed only to be recreated (a rotation) keeps it.
+            if (IsFinishing)
+            {
+                NewSite = null;
+                SiteIdentity = null;
+                SiteOwner = null;
+                OriginalOpenUrl = null;
+                SiteAddress = null;
+            }
 
             if (_timer != null)
             {

@@ -88,6 +88,7 @@ namespace BelvoVik.Tac.TacMobile
                         site.Address + ". Date: " + site.ApproveDate.ToString() + ". siteDiscoveryData: \"" +
                         (siteDiscoveryData == null ? "(null)" : siteDiscoveryData.Message) + "\".",
                         TraceLevel.Warning);
+                    res += string.Format("Site \"{0}\": {1}", site.Address, siteDiscoveryData?.Message) + "\r\n";
                     continue;
                 }
                 if (!StringComparer.OrdinalIgnoreCase.Equals(site.Certificate, siteDiscoveryData.SiteCert))
@@ -100,6 +101,7 @@ namespace BelvoVik.Tac.TacMobile
                         Tracer.WriteLine("DeviceInformation.SendDeviceInformationToSite(). Invalid site GUID.",
                             TraceLevel.Warning);
                     }
+                    res += string.Format("Site \"{0}\": Invalid site certificate.", site.Address) + "\r\n";
                     continue;
                 }
                 string localRes = SendDeviceInformation(context, site, null, null, true, "resend");
@@ -440,7 +442,7 @@ namespace BelvoVik.Tac.TacMobile
                                 }
                             }
                         }
-                        else if (updateSite)
+                        if (updateSite)
                         {
                             SiteDataManager.Update(delegate (SiteEntry tmpSite)
                             {

@@ -222,16 +222,18 @@ namespace BelvoVik.Tac.TacMobile
         {
             if (string.IsNullOrEmpty(siteGuid) || string.IsNullOrEmpty(siteCert))
             {
-                // Invalid data is only logged. The method carries on and stores the empty values
-                // anyway.
+                // Invalid data is logged and not stored: a site without a certificate would make
+                // every later load fail.
                 Tracer.WriteLine("SiteDataManager.AddNewSite(). Invalid data. siteGuid: \"" + siteGuid + "\". siteCert: \"" + siteCert + "\". isUpdate: " + isUpdate + ".", TraceLevel.Warning);
+
+                return;
             }
 
             lock (SyncRoot)
             {
                 string sourceUrl = siteAddress;
-                // A trailing slash is added only for the lookup. New entries store the address
-                // exactly as given, so without the slash they never match here later.
+                // A trailing slash is added only for the lookup, to the stored address as well.
+                // New entries store the address exactly as given.
                 if (!sourceUrl.EndsWith("/"))
                 {
                     sourceUrl += "/";
@@ -244,7 +246,7 @@ namespace BelvoVik.Tac.TacMobile
                 bool foundSite = false;
                 foreach (SiteEntry portalEntry in sites)
                 {
-                    if (System.StringComparer.OrdinalIgnoreCase.Equals(portalEntry.Address, sourceUrl))
+                    if (System.StringComparer.OrdinalIgnoreCase.Equals(portalEntry.Address.TrimEnd('/') + "/", sourceUrl))
                     {
                         sourceEntry = portalEntry;
                         foundSite = true;
@@ -438,12 +440,12 @@ namespace BelvoVik.Tac.TacMobile
 
                 if (x.ApproveState == SiteApproveState.ApprovedAlways)
                 {
-                    // Whichever site is ApprovedAlways sorts first. Other differing states return
-                    // 1 in either order, so their relative order isn't consistent.
+                    // Whichever site is ApprovedAlways sorts first. Other differing states sort by
+                    // their value.
                     return -1;
                 }
 
-                return 1;
+                return y.ApproveState == SiteApproveState.ApprovedAlways ? 1 : x.ApproveState.CompareTo(y.ApproveState);
             }
         }
     }

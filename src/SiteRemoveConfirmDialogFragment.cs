@@ -15,6 +15,8 @@ namespace BelvoVik.Tac.TacMobile
         /// </summary>
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
+            // The builder's flag alone is overridden by the fragment's own.
+            this.Cancelable = false;
             return new AlertDialog.Builder(Activity)
                             .SetMessage("Remove selected site?")
                             .SetTitle("TAC Mobile")

@@ -12,17 +12,27 @@ namespace BelvoVik.Tac.TacMobile
     /// <summary>Resends device data to a site.</summary>
     public class SiteResendDataDialogFragment : Android.Support.V4.App.DialogFragment
     {
-        private readonly SiteEntry _site;
+        private SiteEntry _site;
 
         public static string LastErrorMessage;
 
         /// <summary>
+        /// The one the system calls when it recreates the fragment; the site comes back from the
+        /// arguments.
+        /// </summary>
+        public SiteResendDataDialogFragment()
+        {
+        }
+
+        /// <summary>
         /// LastErrorMessage is static and cleared here. It then holds what
-        /// SendDeviceInformationToSite returned, or null when sending threw.
+        /// SendDeviceInformationToSite returned, or the error when sending threw.
         /// </summary>
         internal SiteResendDataDialogFragment(SiteEntry _site)
         {
             this._site = _site;
+            this.Arguments = new Bundle();
+            this.Arguments.PutString("siteGuid", _site?.Guid);
             SiteResendDataDialogFragment.LastErrorMessage = null;
         }
 
@@ -40,12 +50,14 @@ namespace BelvoVik.Tac.TacMobile
             catch(Exception ee)
             {
                 Tracer.DumpException("SiteResendDataDialogFragment.AsynResendSiteData(). Error. Site: " + _site.Address + ".", ee);
+                SiteResendDataDialogFragment.LastErrorMessage = ee.Message;
             }
             finally
             {
                 // The finally block dismisses the dialog and reports Result.Ok even when sending
-                // threw. The target tells success apart only through LastErrorMessage.
-                Activity.RunOnUiThread(new Action(() =>
+                // threw. The target tells success apart only through LastErrorMessage. A fragment
+                // already detached from its activity has no dialog or target to report to.
+                Activity?.RunOnUiThread(new Action(() =>
                 {
                     ((AlertDialog)state).Dismiss();
 
@@ -63,6 +75,9 @@ namespace BelvoVik.Tac.TacMobile
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
+            _site = _site ?? SiteDataManager.LoadByGuid(this.Arguments?.GetString("siteGuid"));
+            // The builder's flag alone is overridden by the fragment's own.
+            this.Cancelable = false;
             AlertDialog result = new AlertDialog.Builder(Activity)
                             .SetTitle("TAC Mobile")
                             .SetMessage("Sending device data...")

@@ -134,6 +134,16 @@ namespace BelvoVik.Tac.TacMobile.Tests
         }
 
         [Fact]
+        public void AddNewSiteDecidesAgainForAStoredAddressAndStoresNoSiteWithoutACertificate()
+        {
+            SiteDataManager.AddNewSite("http://127.0.0.40/", "127.0.0.40", SiteApproveState.BlockedPermanently, 0, "guid-40", GoodCert, false);
+            SiteDataManager.AddNewSite("http://127.0.0.40/", "127.0.0.40", SiteApproveState.ApprovedAlways, 0, "guid-40", GoodCert, false);
+            SiteDataManager.AddNewSite("http://127.0.0.41/", "127.0.0.41", SiteApproveState.ApprovedAlways, 0, "guid-41", string.Empty, false);
+
+            Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.LoadSites().Single().ApproveState);
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task ShellReadsAnOutputLargerThanAPipeHolds()
         {
             var phone = new Phone();

@@ -149,6 +149,11 @@ namespace BelvoVik.Tac.TacMobile.Tests
             phone.Tap("Resend data");
             phone.Until("Site \"127.0.0.19\": unknown device");
             phone.Tap("OK");
+            second.Dispose();
+            phone.Device.Hold("127.0.0.19");
+            phone.Tap("Resend data");
+            phone.Until("Site \"127.0.0.19\": Site request failed.");
+            phone.Tap("OK");
 
             phone.Device.Hold("127.0.0.18");
             phone.Tap("Remove");
