@@ -43,8 +43,8 @@ namespace BelvoVik.Tac.TacMobile
 
             // Since this is a crash dump text view, we need to register to capture the long clicks.
             versionTextView.LongClick += LblVersionLongClick;
-            // Ten short taps on the version field open dialog 2; a long press shares the log. Both
-            // handlers reset the same counter.
+            // Ten short taps on the version field open the clear-log dialog; a long press shares
+            // the log. Both handlers reset the same counter.
             versionTextView.Click += LblVersionClick;
 
             // Return the inflated view.
@@ -66,7 +66,7 @@ namespace BelvoVik.Tac.TacMobile
                 this._logClickCount = 0;
                 // The null check covers a tap that arrives after the fragment has been detached
                 // from its activity.
-                Activity?.ShowDialog(2);
+                Activity?.ShowDialog(MainTabWidget.DialogsAlertClearLogFile);
             }
         }
 

@@ -75,7 +75,7 @@ namespace BelvoVik.Tac.TacMobile
         private void SecurityCodeTextView_Click(object sender, EventArgs e)
         {
             // Create and show a new security code dialog.
-            Activity?.ShowDialog(1);
+            Activity?.ShowDialog(MainTabWidget.DialogsAlertSecurityCodeInfo);
         }
 
         /// <summary>

@@ -157,7 +157,7 @@ namespace BelvoVik.Tac.TacMobile
 
 			// Request code 5 is the unlock prompt started by AppLockHelper.RequestUnlockDevice;
 			// start-up resumes only after a successful unlock.
-			if (requestCode == 5)
+			if (requestCode == Core.AppLockHelper.REQUEST_CODE_CONFIRM_DEVICE_CREDENTIALS)
 			{
 				Core.AppLockHelper.NotifyUnlock(resultCode);
 
@@ -312,7 +312,7 @@ namespace BelvoVik.Tac.TacMobile
 			{
 				case DialogsAlertSecurityCodeInfo:
 					builder = new AlertDialog.Builder(this);
-					builder.SetMessage("Use this 6 digit code to access your corporate resources, when prompted. Never share this code with other people. Code rotates every " + 30 + " seconds.");
+					builder.SetMessage("Use this 6 digit code to access your corporate resources, when prompted. Never share this code with other people. Code rotates every " + Core.SecurityCode.ValidityPeriodSeconds + " seconds.");
 					builder.SetCancelable(false);
 					builder.SetNegativeButton("OK", delegate { _dialog.Cancel(); });
 					_dialog = builder.Create();

@@ -17,7 +17,7 @@ namespace BelvoVik.Tac.TacMobile
         {
             // Runtime permission requests exist only from API 23; below that everything declared
             // in the manifest is already granted, so no request is made.
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 // Not required for older versions
                 return true;

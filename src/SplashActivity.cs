@@ -771,7 +771,7 @@ namespace BelvoVik.Tac.TacMobile
 
             // Request code 5 is the one this activity handles for the device-lock result. Only
             // Result.Ok resumes startup. On failure the activity stays on the splash screen.
-            if (requestCode == 5)
+            if (requestCode == AppLockHelper.REQUEST_CODE_CONFIRM_DEVICE_CREDENTIALS)
             {
                 AppLockHelper.NotifyUnlock(resultCode);
 
