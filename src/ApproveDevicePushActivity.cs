@@ -119,7 +119,7 @@ namespace BelvoVik.Tac.TacMobile
                     RunOnUiThread(() =>
                     {
                         // Timer done unlock the buttons and the label text. 
-                        (FindViewById(Resource.Id.timerText)).Visibility = ViewStates.Invisible;
+                        FindViewById(Resource.Id.timerText).Visibility = ViewStates.Invisible;
 
                         var button = (Button)FindViewById(Resource.Id.approveButton);
                         button.Enabled = true;

@@ -402,7 +402,7 @@ namespace BelvoVik.Tac.TacMobile
                 {
                     Tracer.WriteLine("DeviceInformation.SendDeviceInformation(). Response code: " +
                         response.StatusCode.ToString(), TraceLevel.Verbose);
-                    if ((int)response.StatusCode == (int)HttpStatusCode.OK)
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
                         builder.Clear();
                         using (var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
@@ -421,8 +421,7 @@ namespace BelvoVik.Tac.TacMobile
                         {
                             if (StringComparer.OrdinalIgnoreCase.Equals(action, "getcert"))
                             {
-                                string res = builder.ToString();
-                                return res;
+                                return builder.ToString();
                             }
                             XmlDocument resDocument = new XmlDocument();
                             resDocument.LoadXml(builder.ToString());
@@ -587,12 +586,8 @@ namespace BelvoVik.Tac.TacMobile
         private static void SendDeviceInformationAsyncHandler(object state)
         {
             SendDeviceInformationParam param = (SendDeviceInformationParam)state;
-            SiteEntry site = param.Site;
-            string token = param.Token;
-            string baseSiteUrl = param.BaseSiteUrl;
-            bool updateSite = param.UpdateSite;
-            Tracer.WriteLine("DeviceInformation.SendDeviceInformationAsyncHandler(). Enter. Site: \"" + site.Address + "\".", TraceLevel.Verbose);
-            SendDeviceInformation(param.Context, site, token, baseSiteUrl, updateSite, param.Action);
+            Tracer.WriteLine("DeviceInformation.SendDeviceInformationAsyncHandler(). Enter. Site: \"" + param.Site.Address + "\".", TraceLevel.Verbose);
+            SendDeviceInformation(param.Context, param.Site, param.Token, param.BaseSiteUrl, param.UpdateSite, param.Action);
         }
 
         public static string GetNotificationTokenId(Android.Content.Context context)

@@ -217,7 +217,7 @@ namespace BelvoVik.Tac.TacMobile
 
             // Only rows for ApprovedAlways sites get this handler, but the state is checked again
             // against freshly loaded data.
-            this._lastSelectedId = (string)((View)tableRow).Tag;
+            this._lastSelectedId = (string)tableRow.Tag;
 
             // Verify site is good.
             foreach (SiteEntry site in SiteDataManager.LoadSites())
@@ -242,8 +242,8 @@ namespace BelvoVik.Tac.TacMobile
 
             // The selection is stored before the menu is shown. The menu handlers and the delete
             // result both read _lastSelectedId.
-            this._lastSelectedId = (string)((View)tableRow).Tag;
-            ((View)tableRow).ShowContextMenu();
+            this._lastSelectedId = (string)tableRow.Tag;
+            tableRow.ShowContextMenu();
         }
 
         /// <summary>
@@ -259,11 +259,11 @@ namespace BelvoVik.Tac.TacMobile
             // Check for empty.
             if (portals.Count < 1)
             {
-                ((TextView)this.View.FindViewById(Resource.Id.portalsNoSitesTextView)).Visibility = ViewStates.Visible;
-                ((TableLayout)this.View.FindViewById(Resource.Id.portalsTable)).Visibility = ViewStates.Invisible;
+                this.View.FindViewById(Resource.Id.portalsNoSitesTextView).Visibility = ViewStates.Visible;
+                this.View.FindViewById(Resource.Id.portalsTable).Visibility = ViewStates.Invisible;
 
                 // Apply the HTML formatted text.
-                TextView noSitesTextView = ((TextView)this.View.FindViewById(Resource.Id.portalsNoSitesTextView));
+                TextView noSitesTextView = (TextView)this.View.FindViewById(Resource.Id.portalsNoSitesTextView);
                 // The table is left Invisible, not Gone, so it keeps its layout space beside the
                 // message.
                 noSitesTextView.SetText(Html.FromHtml("You do not have any sites to display.<br />Sites that support TAC Mobile will appear here once they are detected in your web browser."), TextView.BufferType.Spannable);
@@ -272,13 +272,13 @@ namespace BelvoVik.Tac.TacMobile
             }
 
             // Sites found.
-            ((TextView)this.View.FindViewById(Resource.Id.portalsNoSitesTextView)).Visibility = ViewStates.Gone;
+            this.View.FindViewById(Resource.Id.portalsNoSitesTextView).Visibility = ViewStates.Gone;
             var table = (TableLayout)this.View.FindViewById(Resource.Id.portalsTable);
-            ((TableLayout)this.View.FindViewById(Resource.Id.portalsTable)).Visibility = ViewStates.Gone;
+            this.View.FindViewById(Resource.Id.portalsTable).Visibility = ViewStates.Gone;
             // Every row is rebuilt from scratch on each load, including the headers and the border
             // row.
             table.RemoveAllViews();
-            ((TableLayout)this.View.FindViewById(Resource.Id.portalsTable)).Visibility = ViewStates.Visible;
+            this.View.FindViewById(Resource.Id.portalsTable).Visibility = ViewStates.Visible;
 
             // Render out any trusted sites.
             bool foundTrusted = false;

@@ -98,8 +98,8 @@ namespace BelvoVik.Tac.TacMobile
             _intentFromNotification = false;
             _intentData = null;
 
-            var messageId = (string)null;
-            var appData = (string)null;
+            string messageId = null;
+            string appData = null;
 
             // Parse relevant data stored in keys.
             foreach (var key in keySet)
@@ -115,8 +115,7 @@ namespace BelvoVik.Tac.TacMobile
                 {
                     var dataString = data.ToString();
 
-                    var dataUri = (Uri)null;
-                    if (!string.IsNullOrEmpty(dataString) && Uri.TryCreate(dataString, UriKind.Absolute, out dataUri))
+                    if (!string.IsNullOrEmpty(dataString) && Uri.TryCreate(dataString, UriKind.Absolute, out Uri dataUri))
                     {
                         // Contains reference on site URL with embedded certificate.
                         appData = dataString;

@@ -120,11 +120,9 @@ namespace BelvoVik.Tac.TacMobile
 				// Stays -1 when the append fails, so trimming is skipped for that call.
 				long length = -1;
 
-				object synchRoot = SynchRoot;
-
 				// The lock keeps concurrent writers from interleaving lines or trimming the file
 				// while another thread is appending.
-				lock (synchRoot)
+				lock (SynchRoot)
 				{
 					try
 					{
@@ -191,7 +189,7 @@ namespace BelvoVik.Tac.TacMobile
 
 				// Java exceptions are reported through the Java exception's message and stack
 				// trace.
-				var androidException = (exception as Java.Lang.Exception);
+				var androidException = exception as Java.Lang.Exception;
 
 				if (androidException != null)
 				{

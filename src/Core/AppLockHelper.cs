@@ -74,7 +74,7 @@ namespace BelvoVik.Tac.TacMobile.Core
             {
                 Tracer.WriteLine("AppLockHelper.RequestUnlockDevice(). Enter. _isBusy: " + _isBusy + ". App.WasStopped: " + TacApp.WasStopped + ".", TraceLevel.Verbose);
             }
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.Lollipop)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             /* IS LOLLIPOP */
             {
                 var keyguardManager = (KeyguardManager)activity.GetSystemService(Context.KeyguardService);
@@ -101,7 +101,7 @@ namespace BelvoVik.Tac.TacMobile.Core
                         }
                         return false;
                     }
-                    if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.M)
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                     /* IS MARSHMALLOW OR UPPER */
                     {
                         if (Tracer.IsVerbose)
@@ -176,7 +176,7 @@ namespace BelvoVik.Tac.TacMobile.Core
 
         private static void CreateKey(Activity activity, bool force)
         {
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.M)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 try /* API 23 */
                 {
