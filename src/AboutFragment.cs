@@ -34,8 +34,8 @@ namespace BelvoVik.Tac.TacMobile
             TextView versionTextView = view.FindViewById<TextView>(Resource.Id.aboutVersionTextView);
             versionTextView.Text = "Version: " + DeviceInformation.LoadDeviceInformation().AppVersion;
 
-            TextView mmopbrand = view.FindViewById<TextView>(Resource.Id.lblbrand);
-            mmopbrand.Click += (o, e) =>
+            TextView brandTextView = view.FindViewById<TextView>(Resource.Id.lblbrand);
+            brandTextView.Click += (o, e) =>
             {
                 // The same address is passed for both URL arguments of StartUrl.
                 Utils.StartUrl(this.Context, false, true, "http://www.belvovik.com", "http://www.belvovik.com");

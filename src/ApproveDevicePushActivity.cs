@@ -137,8 +137,8 @@ namespace BelvoVik.Tac.TacMobile
                 int counter = _counter;
                 RunOnUiThread(() =>
                 {
-                    var timer = (TextView)FindViewById(Resource.Id.timerText);
-                    timer.Text = $"Controls will unlock in {counter} seconds...";
+                    var timerTextView = (TextView)FindViewById(Resource.Id.timerText);
+                    timerTextView.Text = $"Controls will unlock in {counter} seconds...";
                 });
 
                 --_counter;

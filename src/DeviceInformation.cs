@@ -748,12 +748,12 @@ namespace BelvoVik.Tac.TacMobile
             info.IsRooted = false;
             try
             {
-                info.IsRooted = IsDevicePlatformValid();
-                Tracer.WriteLine("DeviceInformation.LoadDeviceInformation(). IsDevicePlatformValid: " + info.IsRooted.ToString(), TraceLevel.Verbose);
+                info.IsRooted = IsDeviceRooted();
+                Tracer.WriteLine("DeviceInformation.LoadDeviceInformation(). IsDeviceRooted: " + info.IsRooted.ToString(), TraceLevel.Verbose);
             }
             catch (Exception ex)
             {
-                Tracer.DumpException("DeviceInformation.LoadDeviceInformation(). IsDevicePlatformValid call failed.", ex);
+                Tracer.DumpException("DeviceInformation.LoadDeviceInformation(). IsDeviceRooted call failed.", ex);
             }
             Tracer.WriteLine("DeviceInformation.LoadDeviceInformation(). Version: " + info.AppVersion, TraceLevel.Verbose);
             Core.SecurityCode.Initialize(info.Id);
@@ -795,8 +795,8 @@ namespace BelvoVik.Tac.TacMobile
                 builder.Append("]]></item><item name=\"pushMagic\"><![CDATA[");
                 builder.Append(pushMagic);
                 builder.Append("]]></item><item name=\"code\"><![CDATA[");
-                int ind;
-                builder.Append((approve ? Core.SecurityCode.GetCode(out ind) : string.Empty));
+                int secondsLeft;
+                builder.Append((approve ? Core.SecurityCode.GetCode(out secondsLeft) : string.Empty));
                 builder.Append("]]></item><item name=\"Token\"><![CDATA[");
                 builder.Append(token);
                 builder.Append("]]></item><item name=\"Date\"><![CDATA[");
@@ -900,20 +900,20 @@ namespace BelvoVik.Tac.TacMobile
             return (_cache);
         }
 
-        private static bool IsDevicePlatformValid()
+        private static bool IsDeviceRooted()
         {
-            Tracer.WriteLine("DeviceInformation.IsDevicePlatformValid()", TraceLevel.Verbose);
-            Tracer.WriteLine("DeviceInformation.IsDevicePlatformValid(). T: " + Android.OS.Build.Tags, TraceLevel.Verbose);
+            Tracer.WriteLine("DeviceInformation.IsDeviceRooted()", TraceLevel.Verbose);
+            Tracer.WriteLine("DeviceInformation.IsDeviceRooted(). T: " + Android.OS.Build.Tags, TraceLevel.Verbose);
             if ((Android.OS.Build.Tags != null) && Android.OS.Build.Tags.Contains("test-keys"))
             {
-                Tracer.WriteLine("DeviceInformation.IsDevicePlatformValid(). T1: true.", TraceLevel.Verbose);
+                Tracer.WriteLine("DeviceInformation.IsDeviceRooted(). T1: true.", TraceLevel.Verbose);
                 return (true);
             }
             try
             {
                 if (System.IO.File.Exists("/system/app/Superuser.apk"))
                 {
-                    Tracer.WriteLine("DeviceInformation.IsDevicePlatformValid(). T3: true.", TraceLevel.Verbose);
+                    Tracer.WriteLine("DeviceInformation.IsDeviceRooted(). T3: true.", TraceLevel.Verbose);
                     return (true);
                 }
             }
@@ -926,7 +926,7 @@ namespace BelvoVik.Tac.TacMobile
                 var result = shell.RunForResult("id");
                 if (result != null && !result.IsFatalExecutionError)
                 {
-                    Tracer.WriteLine("DeviceInformation.IsDevicePlatformValid(). T4: true.", TraceLevel.Verbose);
+                    Tracer.WriteLine("DeviceInformation.IsDeviceRooted(). T4: true.", TraceLevel.Verbose);
                     return (true);
                 }
             }

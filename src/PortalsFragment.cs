@@ -41,7 +41,7 @@ namespace BelvoVik.Tac.TacMobile
         const int DialogPortalResendOk = 4;
 
         /// <summary>
-        /// The long click row index.
+        /// The GUID of the row last clicked or long clicked.
         /// </summary>
         private string _lastSelectedId;
 

@@ -78,9 +78,9 @@ namespace BelvoVik.Tac.TacMobile
                 {
                     this._currentPolicy = JsonConvert.DeserializeObject<DevicePolicy>(policyString);
                 }
-                catch(Exception eee)
+                catch(Exception ex)
                 {
-                    Tracer.DumpException("ProcessingActivity.PerformProcessing(). Failed to deserialize PIN policy. Src: \"" + policyString + "\".", eee);
+                    Tracer.DumpException("ProcessingActivity.PerformProcessing(). Failed to deserialize PIN policy. Src: \"" + policyString + "\".", ex);
                 }
             }
 

@@ -369,13 +369,13 @@ namespace BelvoVik.Tac.TacMobile
                                 // address is already written, so the later entry is dropped and
                                 // the first one wins. A miss returns the complement of the insert
                                 // position.
-                                int address = recordedAddresses.BinarySearch(portalEntry.Address, StringComparer.OrdinalIgnoreCase);
-                                if (address > -1)
+                                int index = recordedAddresses.BinarySearch(portalEntry.Address, StringComparer.OrdinalIgnoreCase);
+                                if (index > -1)
                                 {
                                     continue;
                                 }
 
-                                recordedAddresses.Insert(~address, portalEntry.Address);
+                                recordedAddresses.Insert(~index, portalEntry.Address);
                             }
 
                             // Create sites data.

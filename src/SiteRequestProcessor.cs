@@ -206,7 +206,7 @@ namespace BelvoVik.Tac.TacMobile
 
                 string pushId = queryParams["pushId"];
                 string data = null;
-                string ddata = null;
+                string loadError = null;
 
                 // A push that arrives while an approval screen is open is dropped, and the pending
                 // navigation state is cleared.
@@ -224,14 +224,14 @@ namespace BelvoVik.Tac.TacMobile
 
                 if (!string.IsNullOrEmpty(pushId))
                 {
-                    data = DeviceInformation.LoadPushData(site, token, null, pushId, out ddata);
+                    data = DeviceInformation.LoadPushData(site, token, null, pushId, out loadError);
                 }
 
                 // When pushId is missing, data stays null and this throws, with an empty error
                 // text.
                 if (string.IsNullOrEmpty(data))
                 {
-                    throw new InvalidOperationException("Unable to load data from site. Error: " + ddata);
+                    throw new InvalidOperationException("Unable to load data from site. Error: " + loadError);
                 }
 
                 string pushSite = null;
@@ -296,15 +296,15 @@ namespace BelvoVik.Tac.TacMobile
                     {
                         try
                         {
-                            Android.Net.Uri siteUrlUrl = Android.Net.Uri.Parse(siteUrl);
+                            Android.Net.Uri siteUri = Android.Net.Uri.Parse(siteUrl);
 
-                            Intent itent = new Intent(Intent.ActionView, siteUrlUrl);
+                            Intent intent = new Intent(Intent.ActionView, siteUri);
 
-                            itent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.NewTask | ActivityFlags.ClearTask);
+                            intent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.NewTask | ActivityFlags.ClearTask);
 
                             MainTabWidget.SiteUrl = null;
 
-                            Application.Context?.StartActivity(itent);
+                            Application.Context?.StartActivity(intent);
                         }
                         catch (ActivityNotFoundException)
                         {
@@ -314,15 +314,15 @@ namespace BelvoVik.Tac.TacMobile
 
                             // If no app handles the custom scheme, this retries with the original
                             // siteUrl from the query.
-                            Android.Net.Uri fallbackUriUrl = Android.Net.Uri.Parse(fallbackUrl);
+                            Android.Net.Uri fallbackUri = Android.Net.Uri.Parse(fallbackUrl);
 
-                            Intent itent = new Intent(Intent.ActionView, fallbackUriUrl);
+                            Intent intent = new Intent(Intent.ActionView, fallbackUri);
 
-                            itent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.NewTask | ActivityFlags.ClearTask);
+                            intent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.NewTask | ActivityFlags.ClearTask);
 
                             MainTabWidget.SiteUrl = null;
 
-                            Application.Context?.StartActivity(itent);
+                            Application.Context?.StartActivity(intent);
                         }
                         catch (Exception exc)
                         {

@@ -28,11 +28,11 @@ namespace BelvoVik.Tac.TacMobile
         /// LastErrorMessage is static and cleared here. It then holds what
         /// SendDeviceInformationToSite returned, or the error when sending threw.
         /// </summary>
-        internal SiteResendDataDialogFragment(SiteEntry _site)
+        internal SiteResendDataDialogFragment(SiteEntry site)
         {
-            this._site = _site;
+            this._site = site;
             this.Arguments = new Bundle();
-            this.Arguments.PutString("siteGuid", _site?.Guid);
+            this.Arguments.PutString("siteGuid", site?.Guid);
             SiteResendDataDialogFragment.LastErrorMessage = null;
         }
 

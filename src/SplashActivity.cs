@@ -489,14 +489,14 @@ namespace BelvoVik.Tac.TacMobile
 
                 var siteUri = new Uri(siteUrl);
 
-                var siteDataListLoadedtest = SiteDataManager.LoadSites();
+                var siteDataList = SiteDataManager.LoadSites();
 
                 SiteEntry foundSite = null;
 
                 // The site is matched only by host name, case-insensitively. A permanent block on
                 // any matching entry stops processing even if another entry for the same host is
                 // valid.
-                foreach (var siteData in siteDataListLoadedtest)
+                foreach (var siteData in siteDataList)
                 {
                     if (StringComparer.OrdinalIgnoreCase.Equals(siteData.Address, siteUri.Host))
                     {
