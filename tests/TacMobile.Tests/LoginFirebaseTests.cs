@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BelvoVik.Tac.TacMobile.Tests
 {
-    /// <summary>Jobs 9 and 10: login approval and Firebase messages, with the notification, message id, site match and foreground rules they rest on.</summary>
+    /// <summary>Login approval and Firebase messages, with the notification, message id, site match and foreground rules they rest on.</summary>
     public class LoginFirebaseTests
     {
         /// <summary>Ends a view's screen line when it is enabled (a disabled one ends with " (disabled)").</summary>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BelvoVik.Tac.TacMobile.Tests
 {
-    /// <summary>Jobs 11 and 12: the device policy steps of ProcessingActivity and the password reset, with the policy and token rules they rest on.</summary>
+    /// <summary>The device policy steps of ProcessingActivity and the password reset, with the policy and token rules they rest on.</summary>
     public class PolicyResetTests
     {
         private const string Admin = "BelvoVik.Tac.TacMobile.DeviceAdminImpl";

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BelvoVik.Tac.TacMobile.Tests
 {
-    /// <summary>The rules the jobs rest on (issue "Build"): Ascii85, the security code, reset tokens, approval states and the site store.</summary>
+    /// <summary>The rules the app rests on: Ascii85, the security code, reset tokens, approval states and the site store.</summary>
     public class RulesTests : IDisposable
     {
         private static readonly string SitesFile = (string)typeof(SiteDataManager)

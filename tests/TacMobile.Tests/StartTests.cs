@@ -2,7 +2,7 @@ using Xunit;
 
 namespace BelvoVik.Tac.TacMobile.Tests
 {
-    /// <summary>Job 1: the start, and the permission rules it rests on.</summary>
+    /// <summary>The start, and the permission rules it rests on.</summary>
     public class StartTests
     {
         [Fact]

@@ -7,8 +7,8 @@ using static BelvoVik.Tac.TacMobile.Tests.SiteRequestTests;
 
 namespace BelvoVik.Tac.TacMobile.Tests
 {
-    /// <summary>Jobs 6, 7 and 8 (issue "Sites"): new sites, their commands and the Portals tab, and the rules they rest on.</summary>
-    public class SitesJobsTests
+    /// <summary>New sites, their commands and the Portals tab, and the rules they rest on.</summary>
+    public class SitesTests
     {
         [Fact]
         public void NewSiteIsBlockedOrApprovedOnceTheButtonsUnlock()

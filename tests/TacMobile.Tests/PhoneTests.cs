@@ -7,8 +7,8 @@ using Xunit;
 
 namespace BelvoVik.Tac.TacMobile.Tests
 {
-    /// <summary>Jobs 2-5 (issue "The phone": app lock, Info, About, Settings) and the permission, lock, log and settings rules they rest on.</summary>
-    public class PhoneJobsTests
+    /// <summary>The phone's own screens (app lock, Info, About, Settings) and the permission, lock, log and settings rules they rest on.</summary>
+    public class PhoneTests
     {
         private const string Confirm = "Confirm screen lock";
         private const string KeyName = "tacmob_lock_key";
