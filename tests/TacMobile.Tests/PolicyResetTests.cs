@@ -27,10 +27,7 @@ namespace BelvoVik.Tac.TacMobile.Tests
             phone.Tap("Cancel");
             phone.Until("Browser opened " + server.SiteUrl);
 
-            phone.Open(server.Link("profileInit")[0]);
-            phone.Until("[Cancel] [Confirm]");
-            phone.Tap("Confirm");
-            phone.Until("[Device admin activation]");
+            ConfirmAdmin(phone, server);
             phone.Device.Result(true);
             Assert.Contains(Admin, phone.Device.State.Admins.Keys);
             phone.Until("[Set new password]");
@@ -55,18 +52,12 @@ namespace BelvoVik.Tac.TacMobile.Tests
         {
             using var server = Phone.Site("127.0.0.41", Policy);
             var phone = Phone.Registered(server);
-            phone.Open(server.Link("profileInit")[0]);
-            phone.Until("[Cancel] [Confirm]");
-            phone.Tap("Confirm");
-            phone.Until("[Device admin activation]");
+            ConfirmAdmin(phone, server);
             phone.Device.Result(false);
             Assert.Empty(phone.Device.State.Admins);
             phone.Until("Browser opened " + server.SiteUrl);
 
-            phone.Open(server.Link("profileInit")[0]);
-            phone.Until("[Cancel] [Confirm]");
-            phone.Tap("Confirm");
-            phone.Until("[Device admin activation]");
+            ConfirmAdmin(phone, server);
             phone.Device.Result(true);
             phone.Until("[Set new password]");
             phone.Device.Result(false);
@@ -166,6 +157,15 @@ namespace BelvoVik.Tac.TacMobile.Tests
             phone.Device.Type("ptr_confirmpwdtext", "246810");
             Assert.Contains("* device locked", phone.Tap("ptr_okbtn"));
             Assert.Equal("246810", phone.Device.State.LockPassword);
+        }
+
+        /// <summary>Opens a profileInit link and confirms the admin dialog: the system's activation screen waits for its answer.</summary>
+        private static void ConfirmAdmin(Phone phone, StandIn.TacServer.TacServer server)
+        {
+            phone.Open(server.Link("profileInit")[0]);
+            phone.Until("[Cancel] [Confirm]");
+            phone.Tap("Confirm");
+            phone.Until("[Device admin activation]");
         }
 
         private static string Query(string link, string name)
